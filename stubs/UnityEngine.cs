@@ -217,6 +217,9 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Runs a message or coroutine step in this component's context.</summary>
+        internal virtual void RunMessage(Action message) => message();
+
         /// <summary>Calls the named Unity message on this component, declared at any level.</summary>
         internal void SendMessage(string message)
         {
@@ -224,8 +227,11 @@ namespace UnityEngine
             {
                 MethodInfo method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 if (method == null) continue;
-                try { method.Invoke(this, null); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+                RunMessage(() =>
+                {
+                    try { method.Invoke(this, null); }
+                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+                });
                 return;
             }
         }
@@ -294,7 +300,7 @@ namespace UnityEngine
                 coroutine.Waiting = null;
                 IEnumerator top = coroutine.Frames.Peek();
                 bool moved;
-                try { moved = top.MoveNext(); }
+                try { bool step = false; RunMessage(() => step = top.MoveNext()); moved = step; }
                 catch (Exception e) { Debug.LogException(e); coroutine.Frames.Clear(); break; }
                 if (!moved) { coroutine.Frames.Pop(); continue; }
                 object current = top.Current;

@@ -1,0 +1,4 @@
+namespace MivaRo.WorldSpawnManager.Auxiliary
+{
+    internal static class AuxiliaryProbe { }
+}
