@@ -406,7 +406,7 @@ namespace MivaRo.WorldSpawnManager
             {
                 try
                 {
-                    _compatibilityHarmony.UnpatchSelf();
+                    _compatibilityHarmony.UnpatchAll(_compatibilityHarmony.Id);
                 }
                 catch (Exception ex)
                 {

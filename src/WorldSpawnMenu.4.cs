@@ -353,7 +353,7 @@ namespace MivaRo.WorldSpawnManager
         /// through the Button's ColorBlock. Tint and tone are recorded against the image for later
         /// retinting.
         /// </summary>
-        private Button CreateButton(Transform parent, string name, string label, Vector2 position, Vector2 size, Action clicked, ButtonTone tone, float fontSize, bool interactable = true)
+        private Button CreateButton(Transform parent, string name, string label, Vector2 position, Vector2 size, Action clicked, ButtonTone tone, float preferredFontSize, bool interactable = true)
         {
             RectTransform rect = CreateRect(name, parent);
             SetTopLeft(rect, position.x, position.y, size.x, size.y);
@@ -371,8 +371,8 @@ namespace MivaRo.WorldSpawnManager
             // Set after SetupButton, because SetupButton always forces interactable to true.
             button.interactable = interactable;
             // Accent, Selected and Warning tones get a dark label, and all others get ColorText.
-            // The minimum font size is max(8, fontSize - 3), so 12 gives 9 and 10 gives 8.
-            TextMeshProUGUI text = CreateText(rect, "Label", label, new Vector2(5f, 2f), new Vector2(size.x - 10f, size.y - 4f), fontSize, tone == ButtonTone.Accent || tone == ButtonTone.Selected || tone == ButtonTone.Warning ? new Color32(25, 34, 22, 255) : ColorText, TextAlignmentOptions.Center, true, true, Mathf.Max(8f, fontSize - 3f));
+            // The minimum font size is max(8, preferredFontSize - 3), so 12 gives 9 and 10 gives 8.
+            TextMeshProUGUI text = CreateText(rect, "Label", label, new Vector2(5f, 2f), new Vector2(size.x - 10f, size.y - 4f), preferredFontSize, tone == ButtonTone.Accent || tone == ButtonTone.Selected || tone == ButtonTone.Warning ? new Color32(25, 34, 22, 255) : ColorText, TextAlignmentOptions.Center, true, true, Mathf.Max(8f, preferredFontSize - 3f));
             text.raycastTarget = false;  // click lands on the parent Button, not the glyph quad
             text.enableAutoSizing = true;
             return button;
@@ -425,7 +425,7 @@ namespace MivaRo.WorldSpawnManager
         /// text is recorded with its translation in _localizedLabels. The color's role is recorded
         /// for later theming.
         /// </summary>
-        private TextMeshProUGUI CreateText(Transform parent, string name, string value, Vector2 position, Vector2 size, float fontSize, Color color, TextAlignmentOptions alignment, bool bold, bool wrap, float minimumFontSize)
+        private TextMeshProUGUI CreateText(Transform parent, string name, string value, Vector2 position, Vector2 size, float fontSize, Color color, TextAlignmentOptions alignment, bool bold, bool wrap, float preferredFontSize)
         {
             RectTransform rect = CreateRect(name, parent);
             SetTopLeft(rect, position.x, position.y, size.x, size.y);
@@ -437,14 +437,14 @@ namespace MivaRo.WorldSpawnManager
                 _localizedLabels[text] = new LocalizedLabelState(raw, translated);
             text.font = _gameFont != null ? _gameFont : TMP_Settings.defaultFontAsset;
             // Size, minimum and maximum are all scaled by 1.04: a 13 size becomes 13.52, and
-            // auto-sizing shrinks the text no further than minimumFontSize times 1.04.
+            // auto-sizing shrinks the text no further than preferredFontSize times 1.04.
             text.fontSize = fontSize * 1.04f;
             text.fontStyle = FontStyles.Normal;
             text.color = color;
             _textColorRoles[text] = GetTextColorRole(color);
             text.alignment = alignment;
             text.enableAutoSizing = true;
-            text.fontSizeMin = minimumFontSize * 1.04f;
+            text.fontSizeMin = preferredFontSize * 1.04f;
             text.fontSizeMax = fontSize * 1.04f;
             text.textWrappingMode = wrap ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
             // Text that still does not fit at the minimum size is cut off with an ellipsis.

@@ -140,7 +140,7 @@ internal sealed partial class WorldSpawnMenu
                 selected ? ColorTabSelected : ColorButton);
             SetTopLeft(row.rectTransform, 746f, y, 298f, 18f);
             row.raycastTarget = true;
-            var tone = selected ? ButtonTone.Active : ButtonTone.Normal;
+            var tone = selected ? ButtonTone.Selected : ButtonTone.Secondary;
             // element is a loop-local variable, so each row's lambda selects its own element.
             var rowButton = SetupButton(row.gameObject, row, () => SelectThemeElement(element), tone);
             _buttonToneByImage[row] = tone;

@@ -765,7 +765,7 @@ namespace MivaRo.WorldSpawnManager
                     Color fill=(Color)(selected?ColorTabSelected:ColorButton);
                     // The fill and tone are recorded per image before ApplyCustomButtonTone, so
                     // later tint handling uses the selected or unselected colour.
-                    _buttonTintByImage[img]=fill;_buttonToneByImage[img]=selected?ButtonTone.TabSelected:ButtonTone.Tab;ApplyCustomButtonTone(img,button,fill);
+                    _buttonTintByImage[img]=fill;_buttonToneByImage[img]=selected?ButtonTone.Selected:ButtonTone.Tab;ApplyCustomButtonTone(img,button,fill);
                 }
                 // Tab text always uses the normal text colour, whether or not the tab is selected.
                 TextMeshProUGUI text=button.GetComponentInChildren<TextMeshProUGUI>(true);if (text!=null)text.color=ColorText;

@@ -50,6 +50,7 @@ namespace UnityEngine
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Vector4 zero => default;
+        public float sqrMagnitude => x * x + y * y + z * z + w * w;
     }
 
     public struct Quaternion

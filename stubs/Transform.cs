@@ -23,6 +23,8 @@ namespace UnityEngine
             set => localPosition = _parent == null ? value : value - _parent.position;
         }
 
+        public Vector3 InverseTransformPoint(Vector3 point) => point - position;
+
         public Transform parent { get => _parent; set => SetParent(value); }
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
@@ -138,6 +140,17 @@ namespace UnityEngine
                 Vector2 size = Vector2.Scale(parentSize, anchorMax - anchorMin) + sizeDelta;
                 return new Rect(-size.x * pivot.x, -size.y * pivot.y, size.x, size.y);
             }
+        }
+
+        /// <summary>Bottom-left, top-left, top-right, bottom-right corners of the rect in world space.</summary>
+        public void GetWorldCorners(Vector3[] corners)
+        {
+            Rect r = rect;
+            Vector3 o = position;
+            corners[0] = new Vector3(o.x + r.xMin, o.y + r.yMin, o.z);
+            corners[1] = new Vector3(o.x + r.xMin, o.y + r.yMax, o.z);
+            corners[2] = new Vector3(o.x + r.xMax, o.y + r.yMax, o.z);
+            corners[3] = new Vector3(o.x + r.xMax, o.y + r.yMin, o.z);
         }
 
         public void SetSizeWithCurrentAnchors(Axis axis, float size)

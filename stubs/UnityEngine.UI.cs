@@ -84,6 +84,24 @@ namespace UnityEngine.EventSystems
         }
     }
 
+    public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick, Drag }
+
+    /// <summary>Calls the entries registered for a pointer event when that event reaches this object.</summary>
+    public class EventTrigger : MonoBehaviour, IPointerDownHandler, IPointerUpHandler, IDragHandler
+    {
+        public class TriggerEvent : UnityEngine.Events.UnityEvent<BaseEventData> { }
+        public class Entry
+        {
+            public EventTriggerType eventID = EventTriggerType.PointerClick;
+            public TriggerEvent callback = new TriggerEvent();
+        }
+        public List<Entry> triggers { get; set; } = new List<Entry>();
+        private void Execute(EventTriggerType id, BaseEventData data) { foreach (Entry e in triggers.ToArray()) if (e.eventID == id) e.callback.Invoke(data); }
+        public void OnPointerDown(PointerEventData eventData) => Execute(EventTriggerType.PointerDown, eventData);
+        public void OnPointerUp(PointerEventData eventData) => Execute(EventTriggerType.PointerUp, eventData);
+        public void OnDrag(PointerEventData eventData) => Execute(EventTriggerType.Drag, eventData);
+    }
+
     public sealed class StandaloneInputModule : UIBehaviour { }
     public sealed class GraphicRaycaster : UIBehaviour { }
 }
@@ -122,6 +140,9 @@ namespace UnityEngine.UI
         public bool fillCenter { get; set; } = true;
         public float fillAmount { get; set; } = 1f;
         public FillMethod fillMethod { get; set; }
+        public bool fillClockwise { get; set; } = true;
+        public int fillOrigin { get; set; }
+        public bool useSpriteMesh { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 
@@ -239,6 +260,7 @@ namespace UnityEngine.UI
         public float size { get; set; } = 0.2f;
         public int numberOfSteps { get; set; }
         public float value { get => _value; set { float v = Mathf.Clamp01(value); if (_value == v) return; _value = v; onValueChanged.Invoke(v); } }
+        public void SetValueWithoutNotify(float v) => _value = Mathf.Clamp01(v);
     }
 
     public class ScrollRect : UIBehaviour, IScrollHandler
@@ -345,6 +367,8 @@ namespace UnityEngine.UI
 namespace UnityEngine
 {
     public sealed class Camera : Behaviour { }
+
+    public sealed class CanvasRenderer : Component { }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
