@@ -1,0 +1,15 @@
+// Runs the plug-in in a small stand-in game world: loads it, waits for its loot catalog, lets the
+// game roll loot for each spawner and prints what spawned. Config and profiles go to
+// ./BepInEx/config (or WSM_BEPINEX_ROOT/config).
+using System;
+using BepInEx;
+using MivaRo.WorldSpawnManager;
+using WorldSpawnManager.Example;
+
+ExampleWorld.BuildItems();
+ExampleWorld.BuildSpawners();
+Plugin plugin = ExampleWorld.LoadPlugin();
+Console.WriteLine("Config and profiles: " + Paths.ConfigPath);
+Console.WriteLine("Loot catalog ready: " + plugin.LootCatalog.IsReady + ", active profile: " + plugin.Profiles.ActiveProfile.name);
+foreach (Spawner spawner in ExampleWorld.Spawners)
+    Console.WriteLine(spawner.name + " (" + spawner.spawnPool + "): " + string.Join(", ", ExampleWorld.Spawn(spawner)));
