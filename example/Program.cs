@@ -4,8 +4,11 @@
 using System;
 using BepInEx;
 using MivaRo.WorldSpawnManager;
+using Photon.Pun;
 using WorldSpawnManager.Example;
 
+// Solo play: Photon's offline mode makes this player the master client.
+PhotonNetwork.OfflineMode = true;
 ExampleWorld.BuildItems();
 ExampleWorld.BuildSpawners();
 Plugin plugin = ExampleWorld.LoadPlugin();

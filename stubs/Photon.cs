@@ -105,7 +105,7 @@ namespace Photon.Pun
         public static bool InRoom => NetworkingClient?.Room != null;
         public static Player MasterClient => NetworkingClient?.Room?.MasterClient;
         public static Player LocalPlayer => NetworkingClient?.LocalPlayer;
-        public static bool IsMasterClient => InRoom && MasterClient == LocalPlayer;
+        public static bool IsMasterClient => OfflineMode || (InRoom && MasterClient == LocalPlayer);
         public static bool OfflineMode { get; set; }
 
         public static void RunAs(LoadBalancingClient client, Action action)

@@ -22,7 +22,11 @@ public abstract class PluginWorldTest : System.IDisposable
         Plugin = ExampleWorld.LoadPlugin();
     }
 
-    public void Dispose() => StubEngine.Reset();
+    public void Dispose()
+    {
+        StubEngine.Reset();
+        Photon.Pun.PhotonNetwork.OfflineMode = false;
+    }
 }
 
 public class PluginTests : PluginWorldTest
