@@ -22,7 +22,7 @@ public abstract class PluginWorldTest : System.IDisposable
         Plugin = ExampleWorld.LoadPlugin();
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
         StubEngine.Reset();
         Photon.Pun.PhotonNetwork.OfflineMode = false;
