@@ -1,6 +1,7 @@
 // The host's part: a small game world laid out through the stand-ins, and the plug-in loaded into
 // it the way BepInEx's chainloader does (a GameObject with the plug-in component added).
 using System.Collections.Generic;
+using System.Reflection;
 using MivaRo.WorldSpawnManager;
 using UnityEngine;
 using Zorro.Core;
@@ -23,6 +24,8 @@ internal static class ExampleWorld
         AddItem(database, 5, "Red Berry", SpawnPool.BerryBushBeach, 25);
         AddItem(database, 6, "Blue Berry", SpawnPool.BerryBushBeach, 25);
         AddItem(database, 7, "Egg", SpawnPool.Nest, 10);
+        AddItem(database, 8, "Marshmallow", SpawnPool.Campfire, 10);
+        AddItem(database, 9, "Glizzy", SpawnPool.Campfire, 10);
         SingletonAsset<ItemDatabase>.Instance = database;
         LootData.PopulateLootData();
         return database;
@@ -45,6 +48,23 @@ internal static class ExampleWorld
         for (int frame = 0; frame < 600 && !plugin.LootCatalog.IsReady; frame++)
             StubEngine.RunFrame();
         return plugin;
+    }
+
+    /// <summary>Loads the PEAK Unlimited stand-in (stubs/PEAKUnlimited), as BepInEx loads that plug-in before this one.</summary>
+    public static void LoadPeakUnlimited() => Assembly.Load("PEAKUnlimited");
+
+    /// <summary>PEAK Unlimited's extra campfire food: a marshmallow per extra player, spawned through its Utility.InstantiateItem.</summary>
+    public static List<string> SpawnExtraCampfireFood(int extraPlayers)
+    {
+        MethodInfo instantiate = Assembly.Load("PEAKUnlimited").GetType("PEAKUnlimited.Utility").GetMethod("InstantiateItem");
+        Item marshmallow = SingletonAsset<ItemDatabase>.Instance.itemLookup[8];
+        var names = new List<string>();
+        for (int i = 0; i < extraPlayers; i++)
+        {
+            var spawned = (GameObject)instantiate.Invoke(null, new object[] { marshmallow, Vector3.zero, Quaternion.identity });
+            if (spawned != null) names.Add(spawned.GetComponent<Item>().GetName());
+        }
+        return names;
     }
 
     /// <summary>Lets the spawner roll its loot at its spawn spots and names what came.</summary>

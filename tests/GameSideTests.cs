@@ -132,4 +132,20 @@ public class GameSideTests : PluginWorldTest
         Plugin.Profiles.SetItemSettings(LootCategory.Environment, "JungleVine", "6", false, 0, 50);
         Assert.Empty(ExampleWorld.Spawn(vine));
     }
+
+    [Fact]
+    public void PeakUnlimitedsExtraCampfireFoodRollsThroughTheProfileWhileCompatibilityIsOn()
+    {
+        ExampleWorld.LoadPeakUnlimited();
+        Plugin.SaveSettings();
+        Plugin.Profiles.CreateProfile("Mine", true);
+        Plugin.Profiles.SetItemSettings(LootCategory.Environment, "Campfire", "8", false, 0, 10);
+        Plugin.Profiles.SetItemSettings(LootCategory.Environment, "Campfire", "9", false, 0, 10);
+        Plugin.Profiles.SetItemSettings(LootCategory.Environment, "Campfire", "4", true, 50, 0);
+        Assert.Equal(new[] { "Coconut", "Coconut" }, ExampleWorld.SpawnExtraCampfireFood(2));
+
+        Plugin.PeakUnlimitedCompatibility.Value = false;
+        Plugin.SaveSettings();
+        Assert.Equal(new[] { "Marshmallow", "Marshmallow" }, ExampleWorld.SpawnExtraCampfireFood(2));
+    }
 }
