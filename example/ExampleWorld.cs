@@ -40,6 +40,21 @@ internal static class ExampleWorld
         Spawners.Add(AddSpawner<BerryBush>("BerryBush", SpawnPool.BerryBushBeach));
     }
 
+    /// <summary>The game's GUI: the boarding pass whose button sounds the menu borrows.</summary>
+    public static void BuildGui()
+    {
+        GUIManager.instance = new GameObject("GUIManager").AddComponent<GUIManager>();
+        GUIManager.instance.boardingPass = new GameObject("BoardingPass");
+        var button = new GameObject("CustomButton");
+        button.transform.SetParent(GUIManager.instance.boardingPass.transform, false);
+        foreach (string name in new[] { "SFX", "SFX_Hover" })
+        {
+            var sound = new GameObject(name);
+            sound.transform.SetParent(button.transform, false);
+            sound.AddComponent<SFX_PlayOneShot>();
+        }
+    }
+
     /// <summary>Loads the plug-in and runs frames until its loot catalog is ready.</summary>
     public static Plugin LoadPlugin()
     {

@@ -14,6 +14,7 @@ bool peakUnlimited = Array.IndexOf(args, "--peak-unlimited") >= 0;
 if (peakUnlimited) ExampleWorld.LoadPeakUnlimited();
 ExampleWorld.BuildItems();
 ExampleWorld.BuildSpawners();
+ExampleWorld.BuildGui();
 Plugin plugin = ExampleWorld.LoadPlugin();
 Console.WriteLine("Config and profiles: " + Paths.ConfigPath);
 Console.WriteLine("Loot catalog ready: " + plugin.LootCatalog.IsReady + ", active profile: " + plugin.Profiles.ActiveProfile.name);

@@ -6,6 +6,7 @@ using MivaRo.WorldSpawnManager.Configuration;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
+using UnityEngine.UI;
 using WorldSpawnManager.Example;
 
 namespace WorldSpawnManager.Tests;
@@ -99,5 +100,22 @@ public class NetworkSyncTests : PluginWorldTest
         Assert.True(AsClient(() => _client.IsLootAuthority));
         Assert.Null(_client.NetworkSync.CurrentHostProfile);
         _room.Leave(stranger);
+    }
+
+    [Fact]
+    public void AClientsMenuShowsTheHostsProfileReadOnly()
+    {
+        Plugin.Profiles.CreateProfile("Hard", true);
+        StubEngine.RunFrames(5);
+        PhotonNetwork.RunAs(_clientClient, () =>
+        {
+            _client.Menu.SetVisible(true);
+            MenuTests.Click("LuggageTab");
+            MenuTests.Click("Source_LuggageBeach");
+        });
+
+        Assert.StartsWith("Hard", MenuTests.Text("ActiveProfileName"));
+        Assert.All(MenuTests.Controls<Button>("WeightPlus"), plus => Assert.False(plus.interactable));
+        Assert.False(MenuTests.Controls<Button>("AddProfileButton").Single().interactable);
     }
 }

@@ -19,6 +19,7 @@ public abstract class PluginWorldTest : System.IDisposable
         Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "wsm-tests", Path.GetRandomFileName());
         ExampleWorld.BuildItems();
         ExampleWorld.BuildSpawners();
+        ExampleWorld.BuildGui();
         Plugin = ExampleWorld.LoadPlugin();
     }
 
