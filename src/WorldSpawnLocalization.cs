@@ -672,7 +672,7 @@ internal static class WorldSpawnLocalization
         // Action label, separate from "Сбросить всю тему".
         text["Сбросить цвет"] = new[]{"Reset colour","Réinitialiser la couleur","Reimposta colore","Farbe zurücksetzen","Restablecer color","Restablecer color","Redefinir cor","Сбросить цвет","Скинути колір","重置颜色","重設顏色","色をリセット","색상 초기화","Resetuj kolor","Rengi sıfırla"};
         // Action label for resetting every theme color, separate from the single-color reset row.
-        text["Сбросить всю тему"] = new[]{"Reset entire theme","Réinitialiser tout le thème","Reimposta l'intero tema","Gesamtes Design zurücksetzen","Restablecer todo el tema","Restablecer todo el tema","Redefinir todo o tema","Сбросить всю тему","Скинути всю тему","重置整个主题","重設整個主題","テーマ全体をリセット","전체 테마 초기화","Tüm temayı sıfırla","Tüm temayı sıfırla"};
+        text["Сбросить всю тему"] = new[]{"Reset entire theme","Réinitialiser tout le thème","Reimposta l'intero tema","Gesamtes Design zurücksetzen","Restablecer todo el tema","Restablecer todo el tema","Redefinir todo o tema","Сбросить всю тему","Скинути всю тему","重置整个主题","重設整個主題","テーマ全体をリセット","전체 테마 초기화","Resetuj cały motyw","Tüm temayı sıfırla"};
         // One-word label.
         text["Яркость"] = new[]{"Brightness","Luminosité","Luminosità","Helligkeit","Brillo","Brillo","Brilho","Яркость","Яскравість","亮度","亮度","明るさ","밝기","Jasność","Parlaklık"};
         // Theme element label.

@@ -333,7 +333,7 @@ namespace MivaRo.WorldSpawnManager
             Image image = row.gameObject.AddComponent<Image>();
             image.sprite = _outlineSprite != null ? _outlineSprite : _fallbackSprite;
             image.type = Image.Type.Sliced;
-            image.color = color;
+            image.color = clicked != null ? Color.white : color;
             image.raycastTarget = clicked != null;
             LayoutElement layout = row.gameObject.AddComponent<LayoutElement>();
             layout.preferredHeight = size.y;

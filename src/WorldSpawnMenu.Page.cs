@@ -186,7 +186,7 @@ namespace MivaRo.WorldSpawnManager
         foreach (var button in _rowCardButtons)
         {
             if (button == null) continue; var image = button.GetComponent<Image>(); if (image == null) continue;
-            SetButtonColorTransitions(button, ColorSectionBorders); image.color = ColorSectionBorders;
+            SetButtonColorTransitions(button, ColorSectionBorders); image.color = Color.white;
         }
         var scrollbars = _uiRoot.GetComponentsInChildren<Scrollbar>(true);
         for (int i = 0; i < scrollbars.Length; i++) { var sb = scrollbars[i]; if (sb == null) continue; var track = sb.GetComponent<Image>(); if (track != null) track.color = ColorScrollbarTrack; var handle = sb.handleRect == null ? null : sb.handleRect.GetComponent<Image>(); if (handle != null) handle.color = ColorScrollbarHandle; }
