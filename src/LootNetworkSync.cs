@@ -446,7 +446,7 @@ namespace MivaRo.WorldSpawnManager
                 itemId = itemId ?? string.Empty,
                 hasOverride = item != null,
                 enabled = item != null && item.enabled,
-                weight = item != null ? Mathf.Clamp(item.weight, 0, 10000) : 0
+                weight = item != null ? Mathf.Clamp(item.weight, 0, LootProfileApplier.MaximumWeight) : 0
             });
 
             // Only one flush coroutine runs; changes made within the 0.1 s window join the same
@@ -1134,7 +1134,7 @@ namespace MivaRo.WorldSpawnManager
                 {
                     itemId = delta.itemId,
                     enabled = delta.enabled,
-                    weight = Mathf.Clamp(delta.weight, 0, 10000)
+                    weight = Mathf.Clamp(delta.weight, 0, LootProfileApplier.MaximumWeight)
                 });
             }
 

@@ -21,10 +21,10 @@ namespace MivaRo.WorldSpawnManager;
 internal sealed class LootProfileApplier : IDisposable
 {
     /// <summary>
-    /// Upper bound used by ClampWeight. Profile weights above it are cut to 10000, and negative
-    /// weights become 0.
+    /// Upper bound of an item weight, used by ClampWeight and wherever else a weight is clamped.
+    /// Profile weights above it are cut to 10000, and negative weights become 0.
     /// </summary>
-    private const int MaximumWeight = 10000;
+    internal const int MaximumWeight = 10000;
 
     private readonly LootProfileManager _profiles;
     private readonly LootDataCatalog _catalog;

@@ -125,11 +125,11 @@ namespace MivaRo.WorldSpawnManager
                 ? plugin.LootCatalog.GetPool(pool)
                 : null;
             // The forced result applies only to catalog pools backed by the loot data table whose
-            // category is `Environment` or the enum value zero.
+            // category is `Environment` or `NaturalResource`.
             if (catalogPool == null
                 || !catalogPool.UsesLootDataTable
                 || (catalogPool.Category != LootCategory.Environment
-                    && (int)catalogPool.Category != 0))
+                    && catalogPool.Category != LootCategory.NaturalResource))
             {
                 return true;
             }
@@ -580,7 +580,7 @@ namespace MivaRo.WorldSpawnManager
                     {
                         // A disabled override targets 0. Enabled targets are clamped to 0 to
                         // 10000.
-                        int target = profileItem.enabled ? Mathf.Clamp(profileItem.weight, 0, 10000) : 0;
+                        int target = profileItem.enabled ? Mathf.Clamp(profileItem.weight, 0, LootProfileApplier.MaximumWeight) : 0;
                         groups.TryGetValue(itemId, out SpawnEntryGroupData group);
                         emittedWeights.TryGetValue(itemId, out int emittedForItem);
 
@@ -676,7 +676,7 @@ namespace MivaRo.WorldSpawnManager
                 result.Add(new SpawnEntry
                 {
                     prefab = catalogItem.RuntimeItem.gameObject,
-                    weight = Mathf.Clamp(profileItem.weight, 0, 10000),
+                    weight = Mathf.Clamp(profileItem.weight, 0, LootProfileApplier.MaximumWeight),
                     percentageOdds = 0f
                 });
             }

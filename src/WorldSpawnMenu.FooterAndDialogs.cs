@@ -102,7 +102,7 @@ namespace MivaRo.WorldSpawnManager
                 CreateButton(_footerRoot, "EqualizeWeightsButton", "Сравнять вес", new Vector2(825, 8), new Vector2(130, 35), OpenEqualizeWeightsDialog, ButtonTone.Accent, 10f, CanEditGameSettings && _profiles != null && _profiles.ActiveProfileId != "default" && _selectedPool.SupportsProfileWeightEditing);
                 // Going back clears both the selected pool and the search text before rerendering,
                 // so the next page starts unfiltered.
-                CreateButton(_footerRoot, "BackButton", "← Назад", new Vector2(DesignHeight, 8), new Vector2(95, 35), delegate { _selectedPool = null; _searchQuery = string.Empty; RenderPage(); }, ButtonTone.Secondary, 11f, true);
+                CreateButton(_footerRoot, "BackButton", "← Назад", new Vector2(720, 8), new Vector2(95, 35), delegate { _selectedPool = null; _searchQuery = string.Empty; RenderPage(); }, ButtonTone.Secondary, 11f, true);
             }
             else
             {
@@ -378,7 +378,7 @@ namespace MivaRo.WorldSpawnManager
             if (!_deleteConfirmationArmed || now > _deleteConfirmationExpiresAt)
             {
                 _deleteConfirmationArmed = true;
-                _deleteConfirmationExpiresAt = now + 3f;
+                _deleteConfirmationExpiresAt = now + DeleteConfirmationWindowSeconds;
                 if (_deleteConfirmationButtonText != null) _deleteConfirmationButtonText.text = WorldSpawnLocalization.Format("Подтвердить ({0})", 3);
                 if (_deleteConfirmationStatusText != null) _deleteConfirmationStatusText.text = WorldSpawnLocalization.Translate("Нажмите кнопку ещё раз в течение 3 секунд.");
                 return;

@@ -140,7 +140,7 @@ internal sealed partial class WorldSpawnMenu
         int step = Plugin.Instance != null && Plugin.Instance.WeightStep != null
             ? Mathf.Clamp(Plugin.Instance.WeightStep.Value, 1, 100)
             : 10;
-        int nextWeight = Mathf.Clamp(view.Weight + (direction * step), 0, 10000);
+        int nextWeight = Mathf.Clamp(view.Weight + (direction * step), 0, LootProfileApplier.MaximumWeight);
         bool enabled = nextWeight > 0;
         // Skips the write when the clamp left both weight and enabled state as they were, for
         // example when pressing minus at 0.
@@ -170,7 +170,7 @@ internal sealed partial class WorldSpawnMenu
             return;
         }
 
-        int normalizedWeight = Mathf.Clamp(weight, 0, 10000);
+        int normalizedWeight = Mathf.Clamp(weight, 0, LootProfileApplier.MaximumWeight);
         bool enabled = normalizedWeight > 0;
         if (view.Weight == normalizedWeight && view.Enabled == enabled)
         {
@@ -286,7 +286,7 @@ internal sealed partial class WorldSpawnMenu
         AddSoftOutline(dialog);
         SetCenter(dialog.rectTransform, Vector2.zero, new Vector2(540f, 280f));
         CreateText(dialog.transform, "PasteDialogTitle", "Заменить настройки источника?", new Vector2(26f, 20f), new Vector2(490f, 34f), 18f, ColorText, TextAlignmentOptions.Left, true, true, 14f);
-        CreateText(dialog.transform, "PasteDialogMessage", WorldSpawnLocalization.Format("Заменить состав предметов, включённость и веса источника «{0}» настройками, скопированными из «{1}»? Текущие настройки целевого источника будут перезаписаны.", WorldSpawnLocalization.Translate(GetSourceDisplayName(_selectedPool.SourceId)), WorldSpawnLocalization.Translate(_sourceSettingsClipboard.SourceName)), new Vector2(28f, ItemRowSpacing), new Vector2(484f, 92f), 13f, ColorMuted, TextAlignmentOptions.Left, false, true, 10f);
+        CreateText(dialog.transform, "PasteDialogMessage", WorldSpawnLocalization.Format("Заменить состав предметов, включённость и веса источника «{0}» настройками, скопированными из «{1}»? Текущие настройки целевого источника будут перезаписаны.", WorldSpawnLocalization.Translate(GetSourceDisplayName(_selectedPool.SourceId)), WorldSpawnLocalization.Translate(_sourceSettingsClipboard.SourceName)), new Vector2(28f, 68f), new Vector2(484f, 92f), 13f, ColorMuted, TextAlignmentOptions.Left, false, true, 10f);
         CreateText(dialog.transform, "PasteDialogHint", "Можно отменить действие до подтверждения.", new Vector2(28f, 166f), new Vector2(484f, 22f), 10f, ColorAccent, TextAlignmentOptions.Left, false, true, 8f);
         CreateButton(dialog.transform, "CancelPaste", "Отмена", new Vector2(28f, 210f), new Vector2(205f, 38f), () => ClearChildren(_modalLayer), ButtonTone.Secondary, 12f, true);
         CreateButton(dialog.transform, "ConfirmPaste", "Заменить настройки", new Vector2(250f, 210f), new Vector2(260f, 38f), ConfirmPasteSourceSettings, ButtonTone.Accent, 12f, true);

@@ -503,7 +503,7 @@ internal sealed partial class WorldSpawnMenu : MenuWindow
             TextAlignmentOptions.Center, true, false, preferredFontSize: 14f);
         noIcon.gameObject.SetActive(false);
 
-        var name = CreateText(background.transform, "ItemName", string.Empty, new Vector2(ItemRowSpacing, 5f), new Vector2(500f, 32f), 14f, ColorText,
+        var name = CreateText(background.transform, "ItemName", string.Empty, new Vector2(68f, 5f), new Vector2(500f, 32f), 14f, ColorText,
             TextAlignmentOptions.Left, true, true, preferredFontSize: 10f);
 
         var meta = CreateText(background.transform, "ItemMeta", string.Empty, new Vector2(69f, 36f), new Vector2(500f, 18f), 10f, ColorMuted,

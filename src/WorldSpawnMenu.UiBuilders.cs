@@ -40,7 +40,7 @@ namespace MivaRo.WorldSpawnManager
             int equalWeight;
             if (_equalizeWeightInput == null || !int.TryParse(_equalizeWeightInput.text, out equalWeight))
                 equalWeight = 50;
-            equalWeight = Mathf.Clamp(equalWeight, 0, 10000);
+            equalWeight = Mathf.Clamp(equalWeight, 0, LootProfileApplier.MaximumWeight);
 
             Configuration.LootCategory category = ToProfileCategory(_selectedPool.Category.ToString());
             List<Configuration.LootProfileItem> items = new List<Configuration.LootProfileItem>(_selectedPool.Items.Count);
@@ -138,7 +138,7 @@ namespace MivaRo.WorldSpawnManager
             // These literals go through CreateText, which passes them to
             // WorldSpawnLocalization.Translate before display.
             CreateText(dialog.transform, "DialogTitle", "Восстановить значения PEAK?", new Vector2(25f, 20f), new Vector2(420f, 34f), 18f, ColorText, TextAlignmentOptions.Left, true, true, 14f);
-            CreateText(dialog.transform, "DialogMessage", "Вы уверены, что хотите сбросить настройки этого источника до значений по умолчанию?", new Vector2(27f, 66f), new Vector2(410f, ItemRowSpacing), 13f, ColorMuted, TextAlignmentOptions.Left, false, true, 10f);
+            CreateText(dialog.transform, "DialogMessage", "Вы уверены, что хотите сбросить настройки этого источника до значений по умолчанию?", new Vector2(27f, 66f), new Vector2(410f, 68f), 13f, ColorMuted, TextAlignmentOptions.Left, false, true, 10f);
             // Cancel only clears the modal layer; no setting is touched.
             CreateButton(dialog.transform, "CancelReset", "Отмена", new Vector2(25f, 164f), new Vector2(180f, 38f), delegate { ClearChildren(_modalLayer); }, ButtonTone.Secondary, 12f, true);
             CreateButton(dialog.transform, "ConfirmReset", "Да, сбросить", new Vector2(225f, 164f), new Vector2(220f, 38f), ConfirmResetSource, ButtonTone.Warning, 12f, true);

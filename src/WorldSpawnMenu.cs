@@ -13,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Logging;
-using MivaRo.WorldSpawnManager.Auxiliary;
 using MivaRo.WorldSpawnManager.Configuration;
 using TMPro;
 using UnityEngine;
@@ -684,7 +683,7 @@ namespace MivaRo.WorldSpawnManager
             enabled = item.enabled;
             // Host-supplied weights are clamped to 0–10000, so 15000 shows as 10000 and −5 shows
             // as 0.
-            weight = Mathf.Clamp(item.weight, 0, 10000);
+            weight = Mathf.Clamp(item.weight, 0, LootProfileApplier.MaximumWeight);
             return true;
         }
 
